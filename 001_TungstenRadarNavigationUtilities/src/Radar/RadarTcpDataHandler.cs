@@ -19,7 +19,10 @@ namespace Tungsten.RadarNavigationUtilities.Radar
     /// </summary>
     public class RadarTcpDataHandler : RadarTcpDataHandlerBase
     {
-      
+        public RadarTcpDataHandler(string address, ushort port) : base(address, port)
+        {
+        }
+
         public static void SetThreshold(SetThresholdOptions options)
         {
             RadarTcpDataHandler handler = new RadarTcpDataHandler(options.IPAddress, options.Port);

@@ -609,5 +609,5 @@ public abstract class GalvazaSSHClient
     /// <summary>
     /// Wraps the value in single quotes and turns each ' into '\'', so "a'b" becomes 'a'\''b'.
     /// </summary>
-    private static string QuoteShellArgument(string value) => "'" + value.Replace("'", "'\\''") + "'";
+    protected static string QuoteShellArgument(string value) => "'" + value.Replace("'", "'\\''") + "'";
 }
