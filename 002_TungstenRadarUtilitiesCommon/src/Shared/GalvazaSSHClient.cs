@@ -96,7 +96,7 @@ public abstract class GalvazaSSHClient
 
     public void Disconnect()
     {
-        if (!Client.IsConnected)
+        if (Client?.IsConnected != true)
         {
             return;
         }
