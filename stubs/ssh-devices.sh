@@ -24,13 +24,16 @@ unit() {
     mkdir -p "$R/bin" "$R/usr/bin" "$R/dev" "$R/etc" "$R/root/.ssh" "$R/tmp/upgradecontents" "$R/var/log" \
         "$R/systemconfig" "$R/firmware/apps" "$R/firmware/current/apps" "$R/firmware/fpga" "$R/firmware/current/fpga"
     chmod 1777 "$R/tmp"
+    # The unit's shell is dash, not busybox's own: busybox sh runs its applets (date -s among
+    # them) in place of the stand-in's scripts, and those would act on this machine.
     cp /bin/busybox "$R/bin/busybox"
-    for applet in sh cat touch rm cp tar gzip ps grep killall mkdir ls printf; do
+    for applet in cat touch rm cp tar gzip ps grep killall mkdir ls printf; do
         ln -s busybox "$R/bin/$applet"
     done
+    cp /bin/dash "$R/bin/sh"
     printf '#!/bin/sh\nexec /bin/sh "$@"\n' > "$R/bin/bash"
     cp /usr/bin/scp "$R/usr/bin/scp"
-    for lib in $(ldd /usr/bin/scp | grep -o '/[^ ]*'); do
+    for lib in $(ldd /usr/bin/scp /bin/dash | grep -o '/[^ ]*' | grep -v :); do
         mkdir -p "$R$(dirname "$lib")"
         cp -L "$lib" "$R$lib"
     done

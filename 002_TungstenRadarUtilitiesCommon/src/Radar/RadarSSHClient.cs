@@ -75,40 +75,28 @@ public class RadarSSHClient : GalvazaSSHClient
 
     public bool GoSecure(bool quiet, string allowList)
     {
-        if (ConfigDirectory == null)
-        {
-            return false;
-        }
-
-        if (!quiet)
-        {
-            Logger.Log("Go Secure, Are you sure?", LoggingLevel.Info);
-            if (Console.ReadKey(true).Key != ConsoleKey.Y)
-            {
-                return false;
-            }
-        }
-
-        return RunCommand($"printf '%s' {QuoteShellArgument(allowList ?? string.Empty)} > {ConfigDirectory}/allowlist && touch {ConfigDirectory}/secure && reboot");
+        return ConfigDirectory != null && Confirmed(quiet, "Go Secure")
+            && RunCommand($"printf '%s' {QuoteShellArgument(allowList ?? string.Empty)} > {ConfigDirectory}/allowlist && touch {ConfigDirectory}/secure && reboot");
     }
 
     public bool GoDefault(bool quiet)
     {
-        if (ConfigDirectory == null)
+        return ConfigDirectory != null && Confirmed(quiet, "Go Default")
+            && RunCommand($"rm -f {ConfigDirectory}/secure {ConfigDirectory}/allowlist && reboot");
+    }
+
+    /// <summary>
+    /// Without quiet, any key other than Y cancels, as RunHalt does.
+    /// </summary>
+    private bool Confirmed(bool quiet, string action)
+    {
+        if (quiet)
         {
-            return false;
+            return true;
         }
 
-        if (!quiet)
-        {
-            Logger.Log("Go Default, Are you sure?", LoggingLevel.Info);
-            if (Console.ReadKey(true).Key != ConsoleKey.Y)
-            {
-                return false;
-            }
-        }
-
-        return RunCommand($"rm -f {ConfigDirectory}/secure {ConfigDirectory}/allowlist && reboot");
+        Logger.Log($"{action}, Are you sure?", LoggingLevel.Info);
+        return Console.ReadKey(true).Key == ConsoleKey.Y;
     }
 
     public Task<bool> UpgradeDirectDrive(FileInfo file) => UploadAndRunTool(file, "directdriveupgrade", "Direct Drive Upgrade");
