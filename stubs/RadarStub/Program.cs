@@ -95,8 +95,5 @@ byte[] Handle(OperatingCommands command, byte[] payload)
 void Send(Stream stream, OperatingCommands command, byte[] payload)
 {
     var message = new[] { (byte)command }.Concat(BitConverter.GetBytes(((uint)payload.Length).HostToNetworkUInt32())).Concat(payload).ToArray();
-    lock (stream)
-    {
-        stream.Write(message);
-    }
+    stream.Write(message);
 }

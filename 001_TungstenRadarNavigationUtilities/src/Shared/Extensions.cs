@@ -1,6 +1,5 @@
 using System;
 using System.Buffers.Binary;
-using System.IO;
 using System.Text.Json;
 using System.Threading.Tasks;
 
@@ -28,13 +27,8 @@ namespace Tungsten.RadarNavigationUtilities.Shared
     {
         private static readonly JsonSerializerOptions Options = new JsonSerializerOptions() { WriteIndented = true };
 
-        public static async Task<string> ToJson(this object value)
-        {
-            using var stream = new MemoryStream();
-            await JsonSerializer.SerializeAsync(stream, value, value.GetType(), Options);
-            return System.Text.Encoding.UTF8.GetString(stream.ToArray());
-        }
+        public static Task<string> ToJson(this object value) => Task.FromResult(JsonSerializer.Serialize(value, value.GetType(), Options));
 
-        public static T FromJsonString<T>(this string json) => JsonSerializer.Deserialize<T>(json, Options)!;
+        public static T FromJsonString<T>(this string json) => JsonSerializer.Deserialize<T>(json)!;
     }
 }

@@ -41,31 +41,17 @@ public class RadarSSHClient : GalvazaSSHClient
     {
         // The unit's clock is set in UTC, then copied to the hardware clock.
         var now = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
-        return ConfigDirectory != null && RunCommand($"date -u -s {QuoteShellArgument(now)} && hwclock -u -w");
+        return OperatingSystem != DeviceOperatingSystem.Unknown && RunCommand($"date -u -s {QuoteShellArgument(now)} && hwclock -u -w");
     }
 
     public bool FieldReset()
     {
-        return OperatingSystem switch
-        {
-            DeviceOperatingSystem.Orca => RunCommand("touch /etc/fieldreset && reboot"),
-            DeviceOperatingSystem.NavOS => RunCommand("touch /systemconfig/fieldreset && reboot"),
-            DeviceOperatingSystem.NavOS64 => RunCommand("touch /systemconfig/fieldreset && reboot"),
-            DeviceOperatingSystem.Unknown => false,
-            _ => true
-        };
+        return ConfigDirectory != null && RunCommand($"touch {ConfigDirectory}/fieldreset && reboot");
     }
 
     public bool StaringMode(bool on)
     {
-        return OperatingSystem switch
-        {
-            DeviceOperatingSystem.Orca => RunCommand(on ? "touch /etc/staringmode" : "rm /etc/staringmode"),
-            DeviceOperatingSystem.NavOS => RunCommand(on ? "touch /systemconfig/staringmode" : "rm /systemconfig/staringmode"),
-            DeviceOperatingSystem.NavOS64 => RunCommand(on ? "touch /systemconfig/staringmode" : "rm /systemconfig/staringmode"),
-            DeviceOperatingSystem.Unknown => false,
-            _ => true
-        };
+        return ConfigDirectory != null && RunCommand(on ? $"touch {ConfigDirectory}/staringmode" : $"rm {ConfigDirectory}/staringmode");
     }
 
     public bool PowerReset()
@@ -103,69 +89,32 @@ public class RadarSSHClient : GalvazaSSHClient
 
     public Task<bool> FlashFpga(FileInfo file) => UploadAndRunTool(file, "flashfpga", "Flash FPGA");
 
-    public async Task<bool> UpdateFPGAImage(FileInfo file)
+    public Task<bool> UpdateFPGAImage(FileInfo file)
     {
-        var overallResult = true;
-
-        await Task.Run(() =>
-        {
-            try
-            {
-                if (FpgaDirectory == null)
-                {
-                    overallResult = false;
-                    return;
-                }
-
-                var upload = "/tmp/" + file.Name;
-                overallResult = UploadFile(file, upload)
-                                && RunCommand($"cp {QuoteShellArgument(upload)} {QuoteShellArgument(FpgaDirectory + "/" + file.Name)}");
-
-                if (overallResult)
-                {
-                    Logger?.Log($"FPGA Image Updated [{SSHDeviceDetails}] [{file.Name}]", LoggingLevel.Audit);
-                }
-            }
-            catch (Exception e)
-            {
-                Logger?.Log($"FPGA Image - [{e.Message}]", LoggingLevel.Error);
-                overallResult = false;
-            }
-        });
-
-        return overallResult;
+        // The image is copied into the folder the unit loads its FPGA image from.
+        return RunOnUnit("FPGA Image Update", () => FpgaDirectory != null
+            && UploadFile(file, "/tmp/" + file.Name)
+            && RunCommand($"cp {QuoteShellArgument("/tmp/" + file.Name)} {QuoteShellArgument(FpgaDirectory + "/" + file.Name)}"));
     }
 
-    public Task<bool> UpdateHAStaticData(FileInfo file) => UploadToConfig(file, "hastaticdata", "HA Static Data");
+    public Task<bool> UpdateHAStaticData(FileInfo file) =>
+        RunOnUnit("HA Static Data Upload", () => ConfigDirectory != null && UploadFile(file, $"{ConfigDirectory}/hastaticdata"));
 
-    public Task<bool> UploadRMASKey(FileInfo file) => UploadToConfig(file, "rmas.key", "RMAS Key");
+    public Task<bool> UploadRMASKey(FileInfo file) =>
+        RunOnUnit("RMAS Key Upload", () => ConfigDirectory != null && UploadFile(file, $"{ConfigDirectory}/rmas.key"));
 
-    private async Task<bool> UploadToConfig(FileInfo file, string name, string description)
+    private Task<bool> UploadAndRunTool(FileInfo file, string tool, string description)
     {
-        var overallResult = true;
-
-        await Task.Run(() =>
-        {
-            try
-            {
-                overallResult = ConfigDirectory != null && UploadFile(file, $"{ConfigDirectory}/{name}");
-
-                if (overallResult)
-                {
-                    Logger?.Log($"{description} Uploaded [{SSHDeviceDetails}]", LoggingLevel.Audit);
-                }
-            }
-            catch (Exception e)
-            {
-                Logger?.Log($"{description} - [{e.Message}]", LoggingLevel.Error);
-                overallResult = false;
-            }
-        });
-
-        return overallResult;
+        return RunOnUnit(description, () => AppsDirectory != null
+            && UploadFile(file, "/tmp/" + file.Name)
+            && RunCommandWithOutput($"{AppsDirectory}/{tool} {QuoteShellArgument("/tmp/" + file.Name)}", new CancellationTokenSource(), out _));
     }
 
-    private async Task<bool> UploadAndRunTool(FileInfo file, string tool, string description)
+    /// <summary>
+    /// Runs the action off the caller's thread, as Upgrade and UploadAuthKeys do: an exception is
+    /// logged and gives false, success is logged at Audit level.
+    /// </summary>
+    private async Task<bool> RunOnUnit(string description, Func<bool> action)
     {
         var overallResult = true;
 
@@ -173,15 +122,7 @@ public class RadarSSHClient : GalvazaSSHClient
         {
             try
             {
-                if (AppsDirectory == null)
-                {
-                    overallResult = false;
-                    return;
-                }
-
-                var upload = "/tmp/" + file.Name;
-                overallResult = UploadFile(file, upload)
-                                && RunCommandWithOutput($"{AppsDirectory}/{tool} {QuoteShellArgument(upload)}", new CancellationTokenSource(), out _);
+                overallResult = action();
 
                 if (overallResult)
                 {
