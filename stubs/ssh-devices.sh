@@ -21,7 +21,7 @@ chmod 755 "$BASE"
 
 unit() {
     R="$BASE/$1"
-    mkdir -p "$R/bin" "$R/usr/bin" "$R/dev" "$R/etc" "$R/root/.ssh" "$R/tmp/upgradecontents" "$R/var/log" \
+    mkdir -p "$R/bin" "$R/usr/bin" "$R/dev" "$R/etc" "$R/root/.ssh" "$R/tmp" "$R/var/log" \
         "$R/systemconfig" "$R/firmware/apps" "$R/firmware/current/apps" "$R/firmware/fpga" "$R/firmware/current/fpga"
     chmod 1777 "$R/tmp"
     # The unit's shell is dash, not busybox's own: busybox sh runs its applets (date -s among

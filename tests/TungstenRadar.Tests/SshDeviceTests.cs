@@ -85,6 +85,9 @@ public class SshDeviceTests : IDisposable
     [Fact]
     public void RadarUpgrade_ExtractsRunsTheScriptAndReboots()
     {
+        // A unit fresh from boot has no extraction folder under /tmp.
+        Directory.CreateDirectory(Unit("radar", "tmp/upgradecontents")).Delete(true);
+
         Assert.Equal(0, Radar().RunUpgrade(true, UpgradeTarball("upgrade_rootfs.sh"), true));
 
         Assert.Equal("daemonshutdown \nupgrade ran\nreboot \n", Log("radar"));
@@ -167,6 +170,19 @@ public class SshDeviceTests : IDisposable
 
         Assert.Equal("licence file", File.ReadAllText(Unit("tracker", "tmp/cp-spx.lic")));
         Assert.Equal("stress.sh \n", Log("tracker"));
+    }
+
+    [Fact]
+    public async Task ExecuteAsync_Cancelled_StopsTheRemoteCommand()
+    {
+        using var client = new Renci.SshNet.SshClient("127.0.0.1", 50022, "root", new Renci.SshNet.PrivateKeyFile(Path.Combine(Keys.FullName, "client.key")));
+        client.Connect();
+        var command = client.CreateCommand("echo started; busybox sleep 1; echo late; echo late >> /var/log/stub.log");
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => command.ExecuteAsync(new SimpleConsoleLogger(), new CancellationTokenSource(300).Token));
+        await Task.Delay(1500);
+
+        Assert.Equal("", Log("tracker"));
     }
 
     [Fact]

@@ -50,8 +50,7 @@ namespace Tungsten.RadarUtilities.Common.Radar
         }
         
         /// <summary>
-        /// Same connect, prompt and upload flow as RunUpgrade. Like it, this path never calls
-        /// Disconnect.
+        /// Same connect, prompt, upload and disconnect flow as RunUpgrade.
         /// </summary>
         public int RunDirectDriveUpgrade(bool quiet, FileInfo file)
         {
@@ -81,6 +80,7 @@ namespace Tungsten.RadarUtilities.Common.Radar
 
             }).Wait();
 
+            GalvazaSSHClient.Disconnect();
             return !result ? -1 : 0;
         }
 
@@ -114,6 +114,7 @@ namespace Tungsten.RadarUtilities.Common.Radar
 
             }).Wait();
 
+            GalvazaSSHClient.Disconnect();
             return !result ? -1 : 0;
         }
 
@@ -147,6 +148,7 @@ namespace Tungsten.RadarUtilities.Common.Radar
 
             }).Wait();
 
+            GalvazaSSHClient.Disconnect();
             return !result ? -1 : 0;
         }
         
@@ -180,6 +182,7 @@ namespace Tungsten.RadarUtilities.Common.Radar
 
             }).Wait();
 
+            GalvazaSSHClient.Disconnect();
             return !result ? -1 : 0;
         }
         
@@ -213,6 +216,7 @@ namespace Tungsten.RadarUtilities.Common.Radar
 
             }).Wait();
 
+            GalvazaSSHClient.Disconnect();
             return !result ? -1 : 0;
         }
 

@@ -138,12 +138,12 @@ public abstract class GalvazaSSHClient
                         // Daemons are shut down before extracting, and this exit status is not
                         // checked.
                         Client.RunCommand("/firmware/current/apps/daemonshutdown");
-                        result = Client.RunCommand($"tar xzf {QuoteShellArgument("/tmp/" + upgradeFileInfo.Name)} -C /tmp/upgradecontents");
+                        result = Client.RunCommand($"mkdir -p /tmp/upgradecontents && tar xzf {QuoteShellArgument("/tmp/" + upgradeFileInfo.Name)} -C /tmp/upgradecontents");
                         break;
                     case DeviceOperatingSystem.NavOS:
                     case DeviceOperatingSystem.NavOS64:
                         Client.RunCommand("/firmware/apps/daemonshutdown");
-                        result = Client.RunCommand($"tar xf {QuoteShellArgument("/tmp/" + upgradeFileInfo.Name)} -C /tmp/upgradecontents");
+                        result = Client.RunCommand($"mkdir -p /tmp/upgradecontents && tar xf {QuoteShellArgument("/tmp/" + upgradeFileInfo.Name)} -C /tmp/upgradecontents");
                         break;
                 }
 
@@ -363,17 +363,17 @@ public abstract class GalvazaSSHClient
         // This starts as the expected value, so the caller sees the expected value when the
         // command succeeds or is cancelled.
         exitStatus = expectedExitStatus;
+        // The handler is removed again when this call ends, so it only cancels this call's token.
+        EventHandler<ExceptionEventArgs> onError = (_, args) =>
+        {
+            Logger.Log($"RunCommandWithOutput - Error [{args.Exception.Message}]", LoggingLevel.Error);
+            errorOccurred = true;
+            tokenSource.Cancel();
+        };
         
         try
         {
-            // A new handler is added on every call and is never removed, so earlier calls'
-            // handlers keep firing and cancelling their own tokens.
-            Client.ErrorOccurred += (_, args) =>
-            {
-                Logger.Log($"RunCommandWithOutput - Error [{args.Exception.Message}]", LoggingLevel.Error);
-                errorOccurred = true;
-                tokenSource.Cancel();
-            };
+            Client.ErrorOccurred += onError;
             
             Client.KeepAliveInterval = TimeSpan.FromMilliseconds(5000);
             
@@ -401,6 +401,10 @@ public abstract class GalvazaSSHClient
             Logger?.Log($"RunCommandWithOutput [{SSHDeviceDetails}] [{command}] - [{e.Message}]", LoggingLevel.Error);
             return false;
         }
+        finally
+        {
+            Client.ErrorOccurred -= onError;
+        }
 
         if (errorOccurred)
         {
@@ -420,7 +424,7 @@ public abstract class GalvazaSSHClient
         
         try
         {
-            var scpClient = new ScpClient(_connectionInfo);
+            using var scpClient = new ScpClient(_connectionInfo);
             
             scpClient.Connect();
             if (!scpClient.IsConnected)
@@ -459,7 +463,7 @@ public abstract class GalvazaSSHClient
         
         try
         {
-            var scpClient = new ScpClient(_connectionInfo);
+            using var scpClient = new ScpClient(_connectionInfo);
             
             scpClient.Connect();
             if (!scpClient.IsConnected)

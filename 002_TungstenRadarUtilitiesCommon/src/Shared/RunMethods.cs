@@ -58,8 +58,7 @@ namespace Tungsten.RadarUtilities.Common.Shared
         public int RunUpgrade(bool quiet, FileInfo file, bool reboot)
         {
             var result = true;
-            // Wait blocks until the whole chain has finished, so result is final when read below;
-            // no Disconnect is made on this path.
+            // Wait blocks until the whole chain has finished, so result is final when read below.
             GalvazaSSHClient.Connect().ContinueWith(task =>
             {
                 result = task.Result;
@@ -87,6 +86,7 @@ namespace Tungsten.RadarUtilities.Common.Shared
 
             }).Wait();
 
+            GalvazaSSHClient.Disconnect();
             // Any of connect failure, a declined prompt or a failed upgrade gives -1.
             return !result ? -1 : 0;
         }
@@ -121,6 +121,7 @@ namespace Tungsten.RadarUtilities.Common.Shared
 
             }).Wait();
 
+            GalvazaSSHClient.Disconnect();
             return !result ? -1 : 0;
         }
 
@@ -141,6 +142,7 @@ namespace Tungsten.RadarUtilities.Common.Shared
                     result = task.Result;
                 }).Wait();
             }).Wait();
+            GalvazaSSHClient.Disconnect();
             return !result ? -1 : 0;
         }
 

@@ -23,7 +23,7 @@ namespace Tungsten.RadarUtilities.Common.Shared
             while (!asyncResult.IsCompleted)
             {
                 await CheckOutputAndReportProgress(sshCommand, stdoutStreamReader, stderrStreamReader, logger, cancellationToken);
-                await Task.Delay(100, cancellationToken);
+                await Task.Delay(100);
             }
             // EndExecute completes the call once polling sees it done.
             sshCommand.EndExecute(asyncResult);

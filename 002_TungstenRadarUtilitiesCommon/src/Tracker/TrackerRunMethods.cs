@@ -34,6 +34,7 @@ public class TrackerRunMethods : RunMethods<TrackerSSHClient>
             overallResult = GalvazaSSHClient.StressTest(licence);
         }).Wait();
 
+        GalvazaSSHClient.Disconnect();
         if (!overallResult)
         {
             return -1;
